@@ -55,8 +55,8 @@ namespace Ixvera.IFace.Mobilealerti
             ByteStream sendBuffer = null;
             // The module byte is read only to move past it, and its value is discarded.
             ByteMarshaller.Decode(data.Reader, ch);
-            int interfaceId = IntMarshaller.Decode(data.Reader, ch);
-            FunctionID methodId = (FunctionID) interfaceId;
+            int functionId = IntMarshaller.Decode(data.Reader, ch);
+            FunctionID methodId = (FunctionID) functionId;
             switch (methodId)
             {
                 case FunctionID.MOBILEALERTI__CONNECT:
@@ -131,7 +131,7 @@ namespace Ixvera.IFace.Mobilealerti
 
                 default:
                 // An unknown function id ends the process, not just this call.
-                Dus.Fatal("Unsupported method: " + interfaceId); break;
+                Dus.Fatal("Unsupported method: " + functionId); break;
             }
 
             return sendBuffer;

@@ -49,8 +49,8 @@ namespace Ixvera.IFace.Mobilealerti
             ByteStream sendBuffer = null;
             // The module byte is read only to move past it.
             ByteMarshaller.Decode(data.Reader, ch);
-            int interfaceId = IntMarshaller.Decode(data.Reader, ch);
-            FunctionID methodId = (FunctionID) interfaceId;
+            int functionId = IntMarshaller.Decode(data.Reader, ch);
+            FunctionID methodId = (FunctionID) functionId;
             switch (methodId)
             {
                 case FunctionID.UPDATELISTENER__REMOVE_REF:
@@ -79,7 +79,7 @@ namespace Ixvera.IFace.Mobilealerti
 
                 default:
                 // Any function id that is not a listener call ends the process.
-                Dus.Fatal("Unsupported method: " + interfaceId); break;
+                Dus.Fatal("Unsupported method: " + functionId); break;
             }
 
             return sendBuffer;
