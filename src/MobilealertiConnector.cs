@@ -65,7 +65,7 @@ namespace Ixvera.IFace.Mobilealerti
             IntMarshaller.Encode(send.Writer, (int) FunctionID.MOBILEALERTI__CONNECT, ch);
             // The connect request has no proxy yet, so the stub id and the module id are both sent
             // as 0.
-            ByteMarshaller.Encode(send.Writer, (byte) 0, ch);
+            ByteMarshaller.Encode(send.Writer, 0, ch);
             IntMarshaller.Encode(send.Writer, 0, ch);
             var receive = ch.Send(send, true);
             // Decode order has to match the order the stub's CONNECT case writes: interface id
