@@ -117,8 +117,7 @@ namespace Ixvera.IFace.Mobilealerti
 
         private int GetSizeOfParametersForGetDeviceId()
         {
-            int parameterByteSize = 0;
-            return parameterByteSize;
+            return 0;
         }
 
         public String GetDeviceId()
@@ -142,8 +141,7 @@ namespace Ixvera.IFace.Mobilealerti
 
         private int GetSizeOfParametersForIsAlertingEnabled()
         {
-            int parameterByteSize = 0;
-            return parameterByteSize;
+            return 0;
         }
 
         public Boolean IsAlertingEnabled()
@@ -165,8 +163,7 @@ namespace Ixvera.IFace.Mobilealerti
 
         private int GetSizeOfParametersForDisableAlerting()
         {
-            int parameterByteSize = 0;
-            return parameterByteSize;
+            return 0;
         }
 
         public void DisableAlerting()

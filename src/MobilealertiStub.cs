@@ -93,8 +93,7 @@ namespace Ixvera.IFace.Mobilealerti
                     // that.
                     ch.Free(data);
                 Instance.AddUpdateListener( updateListener );
-                    int sendSize = 0;
-                    sendBuffer = ch.Allocate(sendSize);
+                    sendBuffer = ch.Allocate(0);
                 }
                 break;
 
@@ -124,8 +123,7 @@ namespace Ixvera.IFace.Mobilealerti
                 {
                     ch.Free(data);
                 Instance.DisableAlerting( );
-                    int sendSize = 0;
-                    sendBuffer = ch.Allocate(sendSize);
+                    sendBuffer = ch.Allocate(0);
                 }
                 break;
 

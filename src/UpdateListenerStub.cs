@@ -72,8 +72,7 @@ namespace Ixvera.IFace.Mobilealerti
                 // The listener runs on the receiving thread, and the server's UpdateAlerting call
                 // stays blocked until it returns.
                 Instance.UpdateAlerting( deviceId,  relativeUrl,  httpAction,  jsonBody );
-                    int sendSize = 0;
-                    sendBuffer = ch.Allocate(sendSize);
+                    sendBuffer = ch.Allocate(0);
                 }
                 break;
 
